@@ -1,0 +1,95 @@
+// A placeholder for the texts that the code hides behind this table: each entry returns its own
+// name, and no text is recovered or decoded.
+namespace App.Strings
+{
+    internal static class StringTable
+    {
+        internal static string CachedString1050() => nameof(CachedString1050);
+        internal static string CachedString1051() => nameof(CachedString1051);
+        internal static string CachedString1052() => nameof(CachedString1052);
+        internal static string CachedString1053() => nameof(CachedString1053);
+        internal static string CachedString1054() => nameof(CachedString1054);
+        internal static string CachedString1055() => nameof(CachedString1055);
+        internal static string CachedString1056() => nameof(CachedString1056);
+        internal static string CachedString1057() => nameof(CachedString1057);
+        internal static string CachedString1058() => nameof(CachedString1058);
+        internal static string CachedString605() => nameof(CachedString605);
+        internal static string CachedString607() => nameof(CachedString607);
+        internal static string GetText1059() => nameof(GetText1059);
+        internal static string GetText1060() => nameof(GetText1060);
+        internal static string GetText1061() => nameof(GetText1061);
+        internal static string GetText1062() => nameof(GetText1062);
+        internal static string GetText1063() => nameof(GetText1063);
+        internal static string GetText1064() => nameof(GetText1064);
+        internal static string GetText1065() => nameof(GetText1065);
+        internal static string GetText1066() => nameof(GetText1066);
+        internal static string GetText1067() => nameof(GetText1067);
+        internal static string GetText1068() => nameof(GetText1068);
+        internal static string GetText1069() => nameof(GetText1069);
+        internal static string GetText1070() => nameof(GetText1070);
+        internal static string GetText1071() => nameof(GetText1071);
+        internal static string GetText1072() => nameof(GetText1072);
+        internal static string GetText1073() => nameof(GetText1073);
+        internal static string GetText1074() => nameof(GetText1074);
+        internal static string GetText1075() => nameof(GetText1075);
+        internal static string GetText1076() => nameof(GetText1076);
+        internal static string GetText1077() => nameof(GetText1077);
+        internal static string GetText1107() => nameof(GetText1107);
+        internal static string GetText1108() => nameof(GetText1108);
+        internal static string GetText1109() => nameof(GetText1109);
+        internal static string GetText1110() => nameof(GetText1110);
+        internal static string GetText1111() => nameof(GetText1111);
+        internal static string GetText1112() => nameof(GetText1112);
+        internal static string GetText1113() => nameof(GetText1113);
+        internal static string GetText1114() => nameof(GetText1114);
+        internal static string GetText1115() => nameof(GetText1115);
+        internal static string GetText1116() => nameof(GetText1116);
+        internal static string GetText1117() => nameof(GetText1117);
+        internal static string GetText1118() => nameof(GetText1118);
+        internal static string GetText1119() => nameof(GetText1119);
+        internal static string GetText1120() => nameof(GetText1120);
+        internal static string GetText1124() => nameof(GetText1124);
+        internal static string GetText1125() => nameof(GetText1125);
+        internal static string LoadText068() => nameof(LoadText068);
+        internal static string LoadText069() => nameof(LoadText069);
+        internal static string LoadText070() => nameof(LoadText070);
+        internal static string LoadText071() => nameof(LoadText071);
+        internal static string LoadText072() => nameof(LoadText072);
+        internal static string LoadText073() => nameof(LoadText073);
+        internal static string LoadText074() => nameof(LoadText074);
+        internal static string LoadText109() => nameof(LoadText109);
+        internal static string LoadText114() => nameof(LoadText114);
+        internal static string LoadText167() => nameof(LoadText167);
+        internal static string LoadText271() => nameof(LoadText271);
+        internal static string LoadText272() => nameof(LoadText272);
+        internal static string LoadText273() => nameof(LoadText273);
+        internal static string LoadText274() => nameof(LoadText274);
+        internal static string LoadText275() => nameof(LoadText275);
+        internal static string LoadText276() => nameof(LoadText276);
+        internal static string LoadText277() => nameof(LoadText277);
+        internal static string LoadText278() => nameof(LoadText278);
+        internal static string LoadText279() => nameof(LoadText279);
+        internal static string LoadText280() => nameof(LoadText280);
+        internal static string LoadText281() => nameof(LoadText281);
+        internal static string LoadText282() => nameof(LoadText282);
+        internal static string LoadText283() => nameof(LoadText283);
+        internal static string LoadText284() => nameof(LoadText284);
+        internal static string LoadText285() => nameof(LoadText285);
+        internal static string LoadText286() => nameof(LoadText286);
+        internal static string LoadText287() => nameof(LoadText287);
+        internal static string LoadText288() => nameof(LoadText288);
+        internal static string LoadText289() => nameof(LoadText289);
+        internal static string LoadText290() => nameof(LoadText290);
+        internal static string LoadText291() => nameof(LoadText291);
+        internal static string LoadText292() => nameof(LoadText292);
+        internal static string LoadText293() => nameof(LoadText293);
+        internal static string LoadText294() => nameof(LoadText294);
+        internal static string LoadText295() => nameof(LoadText295);
+        internal static string LoadText296() => nameof(LoadText296);
+        internal static string LoadText297() => nameof(LoadText297);
+        internal static string LoadText298() => nameof(LoadText298);
+        internal static string LoadText299() => nameof(LoadText299);
+        internal static string LoadText300() => nameof(LoadText300);
+        internal static string LoadText301() => nameof(LoadText301);
+    }
+}

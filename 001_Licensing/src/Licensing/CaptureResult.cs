@@ -1,0 +1,4 @@
+namespace Licensing
+{
+    internal sealed class CaptureResult { }
+}

@@ -1,0 +1,7 @@
+namespace Licensing
+{
+    /// <summary>
+    /// An emulator installation as FindInstallation reports it; any path but Root may be null.
+    /// </summary>
+    internal sealed record Q(string Root, string Launcher, string Emulator, string Adb);
+}

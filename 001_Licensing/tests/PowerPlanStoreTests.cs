@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using PowerPlanSnapshot;
+using Xunit;
+
+public sealed class PowerPlanStoreTests
+{
+    static readonly string[] Names = { "Present", "Other" };
+
+    [Fact]
+    public void CreateEntryRecordsAbsentDWordAndStringValues()
+    {
+        Assert.Equal(new PowerPlanStore.RegistryEntry("p", "Missing", false, RegistryValueKind.DWord, null, null),
+            PowerPlanStore.CreateEntry("p", "Missing", Names, _ => throw new InvalidOperationException(), _ => throw new InvalidOperationException()));
+        Assert.Equal(new PowerPlanStore.RegistryEntry("p", "present", true, RegistryValueKind.DWord, 7, null),
+            PowerPlanStore.CreateEntry("p", "present", Names, _ => 7, _ => RegistryValueKind.DWord));
+        Assert.Equal(new PowerPlanStore.RegistryEntry("p", "Present", true, RegistryValueKind.String, null, "on"),
+            PowerPlanStore.CreateEntry("p", "Present", Names, _ => "on", _ => RegistryValueKind.String));
+        Assert.Throws<IOException>(() => PowerPlanStore.CreateEntry("p", "Present", Names, _ => new byte[1], _ => RegistryValueKind.Binary));
+    }
+
+    [Fact]
+    public void UnsafeMemoryReinterpretsInPlace()
+    {
+        long value = 0x0000000200000001;
+        Assert.Equal(new[] { 1, 2 }, UnsafeMemory.AsReadOnlySpan<long, int>(in value, 2).ToArray());
+        Assert.Equal(2, UnsafeMemory.OffsetRef<long, int>(ref value, 1));
+        UnsafeMemory.ReinterpretRef<long, int>(ref value) = 5;
+        Assert.Equal(0x0000000200000005, value);
+    }
+}
