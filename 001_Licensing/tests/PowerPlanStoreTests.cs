@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using PowerPlanSnapshot;
 using Xunit;
@@ -28,5 +30,27 @@ public sealed class PowerPlanStoreTests
         Assert.Equal(2, UnsafeMemory.OffsetRef<long, int>(ref value, 1));
         UnsafeMemory.ReinterpretRef<long, int>(ref value) = 5;
         Assert.Equal(0x0000000200000005, value);
+    }
+
+    [Fact]
+    public async Task PowerCfgRunnerReportsExitCodeAndTimeout()
+    {
+        Assert.Equal("out\n", (await PowerCfgRunner.A("sh", "-c \"echo out\"", 10000, default)).A());
+        var failed = await PowerCfgRunner.A("sh", "-c \"echo bad >&2; exit 3\"", 10000, default);
+        Assert.Equal("bad\n", Assert.Throws<IOException>(() => failed.A()).Message);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PowerCfgRunner.A("sleep", "5", 100, default));
+    }
+
+    [Fact]
+    public void PriorityIsAppliedOnlyToTheSameProcess()
+    {
+        using var self = Process.GetCurrentProcess();
+        var entry = new PowerPlanStore.ProcessPriorityEntry(self.Id, self.StartTime.ToUniversalTime().Ticks, self.PriorityClass);
+        ProcessPriorityApplier.A(entry, false, null);
+        var restarted = entry with { StartedUtc = entry.StartedUtc - 1 };
+        Assert.Throws<ArgumentException>(() => ProcessPriorityApplier.A(restarted, false, null));
+        ProcessPriorityApplier.A(restarted, true, null);
+        Assert.Throws<ArgumentException>(() => ProcessPriorityApplier.A(entry, false, _ => throw new ArgumentException("gone")));
+        ProcessPriorityApplier.A(entry, true, _ => throw new ArgumentException("gone"));
     }
 }
