@@ -18,8 +18,8 @@ public sealed class LicenseManagerTests : IDisposable
 
     sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
     {
-        internal int Calls;
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) { Calls++; return Task.FromResult(answer(request)); }
+        internal int Calls, Delay;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) { Calls++; await Task.Delay(Delay, cancellationToken); return answer(request); }
     }
 
     static HttpResponseMessage Json(string body) => new(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
@@ -73,6 +73,11 @@ public sealed class LicenseManagerTests : IDisposable
         Assert.Equal("LOCAL_SERVER_UNREACHABLE", manager.DiagnosticCode);
         Assert.Equal(0, manager.ResponseStatus);
         Assert.Contains("https://licenses.example/api/license: no route", manager.Message);
+
+        manager = new LicenseManager(new HttpClient(new Handler(_ => Json("{}")) { Delay = 5000 }) { Timeout = TimeSpan.FromMilliseconds(50) }, CachePath, Device);
+        Assert.False(await manager.FetchLicenseAsync("token-1"));
+        Assert.Equal("LOCAL_SERVER_UNREACHABLE", manager.DiagnosticCode);
+        Assert.Contains(": request timed out after 12 seconds.", manager.Message);
     }
 
     [Fact]

@@ -85,8 +85,9 @@ internal sealed partial class LicenseManager
     static string BuildServerFailureMessage(Exception exception)
     {
         Exception cause = exception;
-        // Unwraps nested HTTP and invalid-operation exceptions to find a more specific reason.
-        while(cause is HttpRequestException { InnerException: not null } or InvalidOperationException { InnerException: not null })
+        // Unwraps nested HTTP and invalid-operation exceptions, and the cancellation that wraps
+        // HttpClient's timeout, to find a more specific reason.
+        while(cause is HttpRequestException { InnerException: not null } or InvalidOperationException { InnerException: not null } or OperationCanceledException { InnerException: TimeoutException })
             cause = cause.InnerException!;
         string reason = cause is TimeoutException
             ? "request timed out after 12 seconds"
