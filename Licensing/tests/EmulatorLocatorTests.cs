@@ -26,7 +26,7 @@ public sealed class EmulatorLocatorTests : IDisposable
         Touch("C", StringTable.LoadText297());
         var candidates = new[] { Path.Combine(folder, "missing"), Path.Combine(folder, "C") };
 
-        Assert.Equal(new Q(Path.Combine(folder, "A"), hinted, null, null), EmulatorLocator.FindInstallation(Path.Combine(folder, "B"), hinted, candidates));
+        Assert.Equal(new EmulatorInstallation(Path.Combine(folder, "A"), hinted, null, null), EmulatorLocator.FindInstallation(Path.Combine(folder, "B"), hinted, candidates));
         File.Delete(hinted);
         Assert.Equal(Path.Combine(folder, "B"), EmulatorLocator.FindInstallation(Path.Combine(folder, "B"), hinted, candidates).Root);
         Assert.Equal(Path.Combine(folder, "C"), EmulatorLocator.FindInstallation(null, null, candidates).Root);
@@ -43,7 +43,7 @@ public sealed class EmulatorLocatorTests : IDisposable
         Touch("R", StringTable.LoadText283(), StringTable.LoadText277());
 
         var found = EmulatorLocator.FindInstallation(Path.Combine(folder, "A"), null, new[] { Path.Combine(folder, "R") });
-        Assert.Equal(new Q(Path.Combine(folder, "R"), null, emulator, adb), found);
+        Assert.Equal(new EmulatorInstallation(Path.Combine(folder, "R"), null, emulator, adb), found);
         Assert.Equal(adb, EmulatorLocator.ResolveAdbPath(found, null, null));
     }
 
@@ -63,7 +63,7 @@ public sealed class EmulatorLocatorTests : IDisposable
     {
         var inRoot = Touch("R", StringTable.LoadText287());
         var elsewhere = Touch("S", StringTable.LoadText287());
-        var installation = new Q(Path.Combine(folder, "R"), null, null, "/known/adb");
+        var installation = new EmulatorInstallation(Path.Combine(folder, "R"), null, null, "/known/adb");
         Assert.Equal(inRoot, EmulatorLocator.ResolveAdbPath(installation, inRoot, null));
         Assert.Equal("/known/adb", EmulatorLocator.ResolveAdbPath(installation, elsewhere, null));
         Assert.Equal(elsewhere, EmulatorLocator.ResolveAdbPath(null, elsewhere, null));
@@ -80,12 +80,12 @@ public sealed class EmulatorLocatorTests : IDisposable
     public void BlockedNamesAndMissingPaths()
     {
         EmulatorLocator.EnsureNotBlocked(null);
-        EmulatorLocator.EnsureNotBlocked(new Q("/r", "/r/" + StringTable.LoadText297(), "/r/" + StringTable.LoadText284(), null));
-        Assert.Throws<IOException>(() => EmulatorLocator.EnsureNotBlocked(new Q("/r", "/r/" + StringTable.LoadText278(), null, null)));
-        Assert.Throws<IOException>(() => EmulatorLocator.EnsureNotBlocked(new Q("/r", null, "/r/" + StringTable.LoadText277(), null)));
+        EmulatorLocator.EnsureNotBlocked(new EmulatorInstallation("/r", "/r/" + StringTable.LoadText297(), "/r/" + StringTable.LoadText284(), null));
+        Assert.Throws<IOException>(() => EmulatorLocator.EnsureNotBlocked(new EmulatorInstallation("/r", "/r/" + StringTable.LoadText278(), null, null)));
+        Assert.Throws<IOException>(() => EmulatorLocator.EnsureNotBlocked(new EmulatorInstallation("/r", null, "/r/" + StringTable.LoadText277(), null)));
 
         var values = new Dictionary<string, object>();
-        EmulatorLocator.WriteInstallationPaths(values, new Q("/r", null, "/r/e", null));
+        EmulatorLocator.WriteInstallationPaths(values, new EmulatorInstallation("/r", null, "/r/e", null));
         Assert.Equal("/r", values[StringTable.LoadText289()]);
         Assert.Equal(StringTable.LoadText114(), values[StringTable.LoadText290()]);
         Assert.Equal("/r/e", values[StringTable.LoadText291()]);

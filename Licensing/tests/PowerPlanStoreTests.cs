@@ -35,10 +35,10 @@ public sealed class PowerPlanStoreTests
     [Fact]
     public async Task PowerCfgRunnerReportsExitCodeAndTimeout()
     {
-        Assert.Equal("out\n", (await PowerCfgRunner.A("sh", "-c \"echo out\"", 10000, default)).A());
-        var failed = await PowerCfgRunner.A("sh", "-c \"echo bad >&2; exit 3\"", 10000, default);
-        Assert.Equal("bad\n", Assert.Throws<IOException>(() => failed.A()).Message);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PowerCfgRunner.A("sleep", "5", 100, default));
+        Assert.Equal("out\n", (await PowerCfgRunner.RunAsync("sh", "-c \"echo out\"", 10000, default)).OutputOrThrow());
+        var failed = await PowerCfgRunner.RunAsync("sh", "-c \"echo bad >&2; exit 3\"", 10000, default);
+        Assert.Equal("bad\n", Assert.Throws<IOException>(() => failed.OutputOrThrow()).Message);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PowerCfgRunner.RunAsync("sleep", "5", 100, default));
     }
 
     [Fact]
@@ -46,11 +46,11 @@ public sealed class PowerPlanStoreTests
     {
         using var self = Process.GetCurrentProcess();
         var entry = new PowerPlanStore.ProcessPriorityEntry(self.Id, self.StartTime.ToUniversalTime().Ticks, self.PriorityClass);
-        ProcessPriorityApplier.A(entry, false, null);
+        ProcessPriorityApplier.Apply(entry, false, null);
         var restarted = entry with { StartedUtc = entry.StartedUtc - 1 };
-        Assert.Throws<ArgumentException>(() => ProcessPriorityApplier.A(restarted, false, null));
-        ProcessPriorityApplier.A(restarted, true, null);
-        Assert.Throws<ArgumentException>(() => ProcessPriorityApplier.A(entry, false, _ => throw new ArgumentException("gone")));
-        ProcessPriorityApplier.A(entry, true, _ => throw new ArgumentException("gone"));
+        Assert.Throws<ArgumentException>(() => ProcessPriorityApplier.Apply(restarted, false, null));
+        ProcessPriorityApplier.Apply(restarted, true, null);
+        Assert.Throws<ArgumentException>(() => ProcessPriorityApplier.Apply(entry, false, _ => throw new ArgumentException("gone")));
+        ProcessPriorityApplier.Apply(entry, true, _ => throw new ArgumentException("gone"));
     }
 }

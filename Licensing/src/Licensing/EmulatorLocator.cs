@@ -28,7 +28,7 @@ namespace Licensing
         /// <summary>
         /// A null installation passes; a blocked file name throws IOException.
         /// </summary>
-        internal static void EnsureNotBlocked(Q installation)
+        internal static void EnsureNotBlocked(EmulatorInstallation installation)
         {
             if (installation is null) return;
             if (string.Equals(Path.GetFileName(installation.Emulator), StringTable.LoadText277(), StringComparison.OrdinalIgnoreCase)
@@ -104,7 +104,7 @@ namespace Licensing
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { return Array.Empty<string>(); }
         }
 
-        internal static Q FindInstallation(string rootHint, string launcherHint, IEnumerable<string> candidates, Func<string, bool> exists = null, Func<string, IEnumerable<string>> directories = null)
+        internal static EmulatorInstallation FindInstallation(string rootHint, string launcherHint, IEnumerable<string> candidates, Func<string, bool> exists = null, Func<string, IEnumerable<string>> directories = null)
         {
             exists ??= File.Exists;
             directories ??= d => Directory.Exists(d) ? Directory.GetDirectories(d) : Array.Empty<string>();
@@ -135,7 +135,7 @@ namespace Licensing
             return null;
         }
 
-        internal static string FindAdbInRoot(Q installation, Func<string, bool> exists = null)
+        internal static string FindAdbInRoot(EmulatorInstallation installation, Func<string, bool> exists = null)
         {
             if (installation is null) return null;
             exists ??= File.Exists;
@@ -143,7 +143,7 @@ namespace Licensing
             return new[] { Path.Combine(installation.Root, StringTable.LoadText280(), StringTable.LoadText288()), Path.Combine(installation.Root, StringTable.LoadText288()) }.FirstOrDefault(exists);
         }
 
-        internal static string ResolveAdbPath(Q installation, string adbHint, string rootHint, Func<string, bool> exists = null)
+        internal static string ResolveAdbPath(EmulatorInstallation installation, string adbHint, string rootHint, Func<string, bool> exists = null)
         {
             exists ??= File.Exists;
             var adb = NormalizePath(adbHint);
@@ -156,7 +156,7 @@ namespace Licensing
         /// <summary>
         /// installation must be non-null; missing paths are stored as the LoadText114 text.
         /// </summary>
-        internal static void WriteInstallationPaths(IDictionary<string, object> values, Q installation) { values[StringTable.LoadText289()] = installation.Root; values[StringTable.LoadText290()] = installation.Launcher ?? StringTable.LoadText114(); values[StringTable.LoadText291()] = installation.Emulator ?? StringTable.LoadText114(); values[StringTable.LoadText292()] = installation.Adb ?? StringTable.LoadText114(); }
+        internal static void WriteInstallationPaths(IDictionary<string, object> values, EmulatorInstallation installation) { values[StringTable.LoadText289()] = installation.Root; values[StringTable.LoadText290()] = installation.Launcher ?? StringTable.LoadText114(); values[StringTable.LoadText291()] = installation.Emulator ?? StringTable.LoadText114(); values[StringTable.LoadText292()] = installation.Adb ?? StringTable.LoadText114(); }
 
         static readonly string[] EmulatorNames = { StringTable.LoadText293(), StringTable.LoadText294(), StringTable.LoadText295(), StringTable.LoadText296(), StringTable.LoadText272() };
         static readonly string[] LauncherFileNames = { StringTable.LoadText278(), StringTable.LoadText288(), StringTable.LoadText286(), StringTable.LoadText285(), StringTable.LoadText284() };

@@ -9,7 +9,7 @@ namespace PowerPlanSnapshot
         /// Writes a unique temp file beside path and moves it over path, so a failed write leaves
         /// the earlier file whole.
         /// </summary>
-        internal static void A(string path, string text)
+        internal static void Write(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             var tmp = path + ".tmp." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -11,7 +11,7 @@ namespace PowerPlanSnapshot
         /// <summary>
         /// Runs the program to its end; past the timeout it is killed and the call throws.
         /// </summary>
-        internal static async Task<Result> A(string fileName, string arguments, int timeoutMilliseconds, CancellationToken cancellationToken)
+        internal static async Task<Result> RunAsync(string fileName, string arguments, int timeoutMilliseconds, CancellationToken cancellationToken)
         {
             using var process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
             var output = process.StandardOutput.ReadToEndAsync();
@@ -28,7 +28,7 @@ namespace PowerPlanSnapshot
             /// <summary>
             /// The standard output; a nonzero exit code throws IOException with the error output.
             /// </summary>
-            internal string A() => ExitCode == 0 ? Output : throw new IOException(Error);
+            internal string OutputOrThrow() => ExitCode == 0 ? Output : throw new IOException(Error);
         }
     }
 }

@@ -85,7 +85,7 @@ namespace PowerPlanSnapshot
             }
 
             Match match = Regex.Match(
-                PowerCfgRunner.A(StringTable.CachedString1052(), StringTable.CachedString1053(), 10000, default).GetAwaiter().GetResult().A(),
+                PowerCfgRunner.RunAsync(StringTable.CachedString1052(), StringTable.CachedString1053(), 10000, default).GetAwaiter().GetResult().OutputOrThrow(),
                 StringTable.CachedString1054()
             );
 
@@ -94,7 +94,7 @@ namespace PowerPlanSnapshot
                 throw new IOException(StringTable.CachedString1055());
             }
 
-            return new PowerSnapshot(list, match.Value, ProcessPriorityApplier.A());
+            return new PowerSnapshot(list, match.Value, ProcessPriorityApplier.Capture());
         }
 
         internal static void ApplyPlan(string path, bool forceOn, bool useWarp, string chillMaxFps, string priority)
@@ -224,7 +224,7 @@ namespace PowerPlanSnapshot
             // instead of saving the profile's own values as the baseline.
             PowerSnapshot value = File.Exists(path) ? MergeSnapshots(LoadSnapshot(path), current) : current;
 
-            (persistBaseline ?? new Action<string, string>(FileWriter.A)).Invoke(path, JsonSerializer.Serialize(value, new JsonSerializerOptions
+            (persistBaseline ?? new Action<string, string>(FileWriter.Write)).Invoke(path, JsonSerializer.Serialize(value, new JsonSerializerOptions
             {
                 WriteIndented = true
             }));
@@ -266,11 +266,11 @@ namespace PowerPlanSnapshot
                 registryKey.SetValue(item.Name, item.Number!.Value, RegistryValueKind.DWord);
             }
 
-            PowerCfgRunner.A(StringTable.CachedString1052(), StringTable.GetText1062() + state.PowerScheme, 10000, default).GetAwaiter().GetResult().A();
+            PowerCfgRunner.RunAsync(StringTable.CachedString1052(), StringTable.GetText1062() + state.PowerScheme, 10000, default).GetAwaiter().GetResult().OutputOrThrow();
 
             foreach (ProcessPriorityEntry priority in state.Priorities)
             {
-                ProcessPriorityApplier.A(priority, false, null);
+                ProcessPriorityApplier.Apply(priority, false, null);
             }
         }
 
@@ -434,7 +434,7 @@ namespace PowerPlanSnapshot
 
             try
             {
-                PowerCfgRunner.A(StringTable.CachedString1052(), StringTable.GetText1062() + state.PowerScheme, 10000, default).GetAwaiter().GetResult().A();
+                PowerCfgRunner.RunAsync(StringTable.CachedString1052(), StringTable.GetText1062() + state.PowerScheme, 10000, default).GetAwaiter().GetResult().OutputOrThrow();
             }
             catch (Exception ex2)
             {
@@ -446,7 +446,7 @@ namespace PowerPlanSnapshot
                 try
                 {
                     // An ArgumentException from the applier is not counted as a failure.
-                    ProcessPriorityApplier.A(priority, true, null);
+                    ProcessPriorityApplier.Apply(priority, true, null);
                 }
                 catch (ArgumentException)
                 {

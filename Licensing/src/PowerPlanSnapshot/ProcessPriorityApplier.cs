@@ -12,7 +12,7 @@ namespace PowerPlanSnapshot
         /// The running processes with a recognized name; any that exit or deny access while being
         /// read are passed over.
         /// </summary>
-        internal static List<PowerPlanStore.ProcessPriorityEntry> A()
+        internal static List<PowerPlanStore.ProcessPriorityEntry> Capture()
         {
             var entries = new List<PowerPlanStore.ProcessPriorityEntry>();
             foreach (var process in Process.GetProcesses())
@@ -33,7 +33,7 @@ namespace PowerPlanSnapshot
         /// Sets the priority only while the Pid still belongs to the same start time; otherwise
         /// throws ArgumentException, unless ignoreExited.
         /// </summary>
-        internal static void A(PowerPlanStore.ProcessPriorityEntry entry, bool ignoreExited, Func<int, Process>? open)
+        internal static void Apply(PowerPlanStore.ProcessPriorityEntry entry, bool ignoreExited, Func<int, Process>? open)
         {
             open ??= Process.GetProcessById;
             bool found;
