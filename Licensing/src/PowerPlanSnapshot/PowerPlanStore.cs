@@ -19,16 +19,16 @@ namespace PowerPlanSnapshot
     /// </summary>
     internal static class PowerPlanStore
     {
-        private static readonly ValueTuple<string, string>[] TrackedValues = new ValueTuple<string, string>[]
+        private static readonly (string, string)[] TrackedValues =
         {
-            ValueTuple.Create<string, string>(StringTable.GetText1073(), StringTable.GetText1074()),
-            ValueTuple.Create<string, string>(StringTable.GetText1073(), StringTable.GetText1075()),
-            ValueTuple.Create<string, string>(StringTable.GetText1076(), StringTable.GetText1077())
+            (StringTable.GetText1073(), StringTable.GetText1074()),
+            (StringTable.GetText1073(), StringTable.GetText1075()),
+            (StringTable.GetText1076(), StringTable.GetText1077())
         };
 
         internal static RegistryEntry CreateEntry(string path, string name, IEnumerable<string> valueNames, Func<string, object?> readValue, Func<string, RegistryValueKind> getKind)
         {
-            if (!Enumerable.Contains<string>(valueNames, name, StringComparer.OrdinalIgnoreCase))
+            if (!Enumerable.Contains(valueNames, name, StringComparer.OrdinalIgnoreCase))
             {
                 // Absent values are recorded as DWord with neither number nor text, the only shape
                 // ValidateSnapshot accepts when Exists is false.
@@ -56,19 +56,17 @@ namespace PowerPlanSnapshot
 
         private static PowerSnapshot CaptureSnapshot()
         {
-            List<RegistryEntry> list = new List<RegistryEntry>();
-            (string, string)[] array = TrackedValues;
+            List<RegistryEntry> entries = new List<RegistryEntry>();
 
-            for (int i = 0; i < array.Length; i++)
+            foreach ((string path, string name) in TrackedValues)
             {
-                (string path, string name) = array[i];
                 // A missing key yields an empty name list, so its values are recorded as absent
                 // and the read callbacks, which assume an open key, are never called.
                 RegistryKey? registryKey = Registry.CurrentUser.OpenSubKey(path);
 
                 try
                 {
-                    list.Add(
+                    entries.Add(
                         CreateEntry(
                             path,
                             name,
@@ -94,16 +92,16 @@ namespace PowerPlanSnapshot
                 throw new IOException(StringTable.CachedString1055());
             }
 
-            return new PowerSnapshot(list, match.Value, ProcessPriorityApplier.Capture());
+            return new PowerSnapshot(entries, match.Value, ProcessPriorityApplier.Capture());
         }
 
-        internal static void ApplyPlan(string path, bool forceOn, bool useWarp, string chillMaxFps, string priority)
+        internal static void ApplyPlan(string path, bool forceOn, bool useWarp, string powerMode, string priority)
         {
             ApplyPlanWithCallbacks(
                 path,
                 forceOn,
                 useWarp,
-                chillMaxFps,
+                powerMode,
                 priority,
                 CaptureSnapshot,
                 WriteSnapshot,
@@ -111,9 +109,9 @@ namespace PowerPlanSnapshot
             );
         }
 
-        internal static PowerSnapshot BuildSnapshot(PowerSnapshot under, bool forceOn, bool useWarp, string chillMaxFps, string priority)
+        internal static PowerSnapshot BuildSnapshot(PowerSnapshot baseline, bool forceOn, bool useWarp, string powerMode, string priority)
         {
-            ValidateSnapshot(under);
+            ValidateSnapshot(baseline);
             // Anything other than the two recognised strings gives Normal priority.
             ProcessPriorityClass processPriorityClass = priority == StringTable.CachedString607()
                 ? ProcessPriorityClass.High
@@ -129,11 +127,11 @@ namespace PowerPlanSnapshot
                 select new RegistryEntry(value.Item1, value.Item2, true, RegistryValueKind.DWord, (value.Item2 == StringTable.GetText1077() ? !useWarp : forceOn) ? 1 : 0, null)
             );
 
-            string powerScheme = chillMaxFps == StringTable.CachedString607() ? StringTable.CachedString1057() : StringTable.CachedString1056();
+            string powerScheme = powerMode == StringTable.CachedString607() ? StringTable.CachedString1057() : StringTable.CachedString1056();
             // Every process in the baseline gets the same priority class.
             List<ProcessPriorityEntry> priorities = Enumerable.ToList(
                 Enumerable.Select(
-                    under.Priorities,
+                    baseline.Priorities,
                     (ProcessPriorityEntry prio) => prio with { Priority = processPriorityClass }
                 )
             );
@@ -141,26 +139,26 @@ namespace PowerPlanSnapshot
             return new PowerSnapshot(registry, powerScheme, priorities);
         }
 
-        internal static void VerifyRestore(PowerSnapshot under, PowerSnapshot priorities, bool expected)
+        internal static void VerifyRestore(PowerSnapshot target, PowerSnapshot actual, bool expected)
         {
-            ValidateSnapshot(under);
-            ValidateSnapshot(priorities);
+            ValidateSnapshot(target);
+            ValidateSnapshot(actual);
 
             // Registry entries are compared as whole records, sorted by name, so kind, number,
             // text and the exists flag must all match. The power scheme is compared ignoring case.
             if (!Enumerable.SequenceEqual(
-                    Enumerable.OrderBy(under.Registry, (RegistryEntry registry) => registry.Name),
-                    Enumerable.OrderBy(priorities.Registry, (RegistryEntry registry) => registry.Name)
+                    Enumerable.OrderBy(target.Registry, (RegistryEntry registry) => registry.Name),
+                    Enumerable.OrderBy(actual.Registry, (RegistryEntry registry) => registry.Name)
                 )
-                || !string.Equals(under.PowerScheme, priorities.PowerScheme, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(target.PowerScheme, actual.PowerScheme, StringComparison.OrdinalIgnoreCase)
                 || Enumerable.Any(
-                    under.Priorities,
+                    target.Priorities,
                     (ProcessPriorityEntry priority) =>
                     {
-                        ProcessPriorityEntry? target = Enumerable.FirstOrDefault(priorities.Priorities, (ProcessPriorityEntry priority2) => priority2.Pid == priority.Pid && priority2.StartedUtc == priority.StartedUtc);
+                        ProcessPriorityEntry? found = Enumerable.FirstOrDefault(actual.Priorities, (ProcessPriorityEntry candidate) => candidate.Pid == priority.Pid && candidate.StartedUtc == priority.StartedUtc);
                         // A process missing from the live state fails the check only when expected
                         // is true. After a restore, processes that have exited are ignored.
-                        return target is null ? expected : target.Priority != priority.Priority;
+                        return found is null ? expected : found.Priority != priority.Priority;
                     }
                 ))
             {
@@ -168,15 +166,15 @@ namespace PowerPlanSnapshot
             }
         }
 
-        internal static void ApplyPlanWithCallbacks(string path, bool forceOn, bool useWarp, string chillMaxFps, string priority, Func<PowerSnapshot> read, Action<PowerSnapshot> write, Action<PowerSnapshot> restore)
+        internal static void ApplyPlanWithCallbacks(string path, bool forceOn, bool useWarp, string powerMode, string priority, Func<PowerSnapshot> read, Action<PowerSnapshot> write, Action<PowerSnapshot> restore)
         {
             RunWithBaseline(path, read, delegate (PowerSnapshot previous)
             {
-                PowerSnapshot value = BuildSnapshot(previous, forceOn, useWarp, chillMaxFps, priority);
-                write(value);
+                PowerSnapshot plan = BuildSnapshot(previous, forceOn, useWarp, powerMode, priority);
+                write(plan);
                 // Every process the plan names must still be found with its new priority. A
                 // process that exits between capture and check makes the apply fail and roll back.
-                VerifyRestore(value, read(), expected: true);
+                VerifyRestore(plan, read(), expected: true);
             }, delegate (PowerSnapshot previousState)
             {
                 restore(previousState);
@@ -222,9 +220,9 @@ namespace PowerPlanSnapshot
             // An existing baseline file is merged with the live state rather than replaced.
             // Applying the profile twice therefore keeps the settings saved before the first apply
             // instead of saving the profile's own values as the baseline.
-            PowerSnapshot value = File.Exists(path) ? MergeSnapshots(LoadSnapshot(path), current) : current;
+            PowerSnapshot baseline = File.Exists(path) ? MergeSnapshots(LoadSnapshot(path), current) : current;
 
-            (persistBaseline ?? new Action<string, string>(FileWriter.Write)).Invoke(path, JsonSerializer.Serialize(value, new JsonSerializerOptions
+            (persistBaseline ?? FileWriter.Write).Invoke(path, JsonSerializer.Serialize(baseline, new JsonSerializerOptions
             {
                 WriteIndented = true
             }));
@@ -309,13 +307,13 @@ namespace PowerPlanSnapshot
             if (state.Registry.Count != TrackedValues.Length
                 || Enumerable.Any(
                     state.Registry,
-                    (RegistryEntry registry) => registry == null || !Enumerable.Contains(TrackedValues, new ValueTuple<string, string>(registry.Path, registry.Name))
+                    (RegistryEntry registry) => registry == null || !Enumerable.Contains(TrackedValues, (registry.Path, registry.Name))
                 )
                 || Enumerable.Count(
                     Enumerable.Distinct(
                         Enumerable.Select(
                             state.Registry,
-                            (RegistryEntry registry) => new ValueTuple<string, string>(registry.Path, registry.Name)
+                            (RegistryEntry registry) => (registry.Path, registry.Name)
                         )
                     )
                 ) != TrackedValues.Length)
@@ -323,18 +321,18 @@ namespace PowerPlanSnapshot
                 throw new InvalidDataException(StringTable.GetText1068());
             }
 
-            foreach (RegistryEntry registry2 in state.Registry)
+            foreach (RegistryEntry entry in state.Registry)
             {
                 // An existing value is either a DWord with a number or a string of at most 16384
                 // characters, never both. An absent one has the shape CreateEntry records.
-                bool valid = registry2.Exists
-                    ? (registry2.Kind == RegistryValueKind.DWord && registry2.Number.HasValue && registry2.Text == null)
-                      || (registry2.Kind == RegistryValueKind.String && registry2.Text != null && registry2.Text.Length <= 16384 && !registry2.Number.HasValue)
-                    : registry2.Kind == RegistryValueKind.DWord && !registry2.Number.HasValue && registry2.Text == null;
+                bool valid = entry.Exists
+                    ? (entry.Kind == RegistryValueKind.DWord && entry.Number.HasValue && entry.Text == null)
+                      || (entry.Kind == RegistryValueKind.String && entry.Text != null && entry.Text.Length <= 16384 && !entry.Number.HasValue)
+                    : entry.Kind == RegistryValueKind.DWord && !entry.Number.HasValue && entry.Text == null;
 
                 if (!valid)
                 {
-                    throw new InvalidDataException(StringTable.GetText1069() + registry2.Name);
+                    throw new InvalidDataException(StringTable.GetText1069() + entry.Name);
                 }
             }
 
@@ -352,7 +350,7 @@ namespace PowerPlanSnapshot
                     Enumerable.Distinct(
                         Enumerable.Select(
                             state.Priorities,
-                            (ProcessPriorityEntry priority) => new ValueTuple<int, long>(priority.Pid, priority.StartedUtc)
+                            (ProcessPriorityEntry priority) => (priority.Pid, priority.StartedUtc)
                         )
                     )
                 ) != state.Priorities.Count)
@@ -399,7 +397,7 @@ namespace PowerPlanSnapshot
             ValidateSnapshot(state);
             // Restoring is best effort: each failed step is recorded, the remaining steps still
             // run, and all messages are thrown together as one IOException.
-            List<string> list = new List<string>();
+            List<string> failures = new List<string>();
 
             foreach (RegistryEntry item in state.Registry)
             {
@@ -428,7 +426,7 @@ namespace PowerPlanSnapshot
                 }
                 catch (Exception ex)
                 {
-                    list.Add(ex.Message);
+                    failures.Add(ex.Message);
                 }
             }
 
@@ -438,7 +436,7 @@ namespace PowerPlanSnapshot
             }
             catch (Exception ex2)
             {
-                list.Add(ex2.Message);
+                failures.Add(ex2.Message);
             }
 
             foreach (ProcessPriorityEntry priority in state.Priorities)
@@ -453,13 +451,13 @@ namespace PowerPlanSnapshot
                 }
                 catch (Exception ex3)
                 {
-                    list.Add(ex3.Message);
+                    failures.Add(ex3.Message);
                 }
             }
 
-            if (list.Count > 0)
+            if (failures.Count > 0)
             {
-                throw new IOException(string.Join(StringTable.LoadText109(), list));
+                throw new IOException(string.Join(StringTable.LoadText109(), failures));
             }
         }
 
