@@ -16,13 +16,13 @@ namespace Licensing
         /// other non-empty lines; anything else throws InvalidDataException rather than being read
         /// partially.
         /// </summary>
-        private static (string Matched, string Fallback) ParseResetLine(string Xml, string SettingKey, string CurrentScope)
+        private static (string Matched, string Fallback) ParseResetLine(string Output, string SettingKey, string CurrentScope)
         {
             MatchCollection ScopedMatches = Regex.Matches(
-                Xml, StringTable.LoadText068() + SettingKey + StringTable.LoadText069() + CurrentScope + StringTable.LoadText070(), RegexOptions.Multiline);
+                Output, StringTable.LoadText068() + SettingKey + StringTable.LoadText069() + CurrentScope + StringTable.LoadText070(), RegexOptions.Multiline);
             MatchCollection SystemDefaultMatches = Regex.Matches(
-                Xml, StringTable.LoadText071() + SettingKey + StringTable.LoadText069() + CurrentScope + StringTable.LoadText070(), RegexOptions.Multiline);
-            int TotalNonEmptyLineCount = Xml.Split('\n', StringSplitOptions.RemoveEmptyEntries).Count(x => !string.IsNullOrWhiteSpace(x));
+                Output, StringTable.LoadText071() + SettingKey + StringTable.LoadText069() + CurrentScope + StringTable.LoadText070(), RegexOptions.Multiline);
+            int TotalNonEmptyLineCount = Output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Count(x => !string.IsNullOrWhiteSpace(x));
             if (ScopedMatches.Count != 1 || SystemDefaultMatches.Count > 1 || TotalNonEmptyLineCount != ScopedMatches.Count + SystemDefaultMatches.Count)
             {
                 throw new InvalidDataException(StringTable.LoadText072() + SettingKey + StringTable.LoadText073());

@@ -100,7 +100,7 @@ namespace Licensing
             var versionRoot = Path.Combine(root, StringTable.LoadText275());
             // Only direct children whose name parses as a Version are kept, sorted by Version, so
             // "10.2" comes before "9.5". Listing errors give an empty result.
-            try { return listDirectories(versionRoot).Select(NormalizePath).Where(d => d is not null && string.Equals(Path.GetDirectoryName(d), versionRoot, StringComparison.OrdinalIgnoreCase) && Version.TryParse(Path.GetFileName(d), out _)).OrderByDescending(d => Version.Parse(Path.GetFileName(d))).Select(d => d).ToArray(); }
+            try { return listDirectories(versionRoot).Select(NormalizePath).Where(d => d is not null && string.Equals(Path.GetDirectoryName(d), versionRoot, StringComparison.OrdinalIgnoreCase) && Version.TryParse(Path.GetFileName(d), out _)).OrderByDescending(d => Version.Parse(Path.GetFileName(d))).ToArray(); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { return Array.Empty<string>(); }
         }
 
@@ -147,7 +147,7 @@ namespace Licensing
         {
             exists ??= File.Exists;
             var adb = NormalizePath(adbHint);
-            var root = installation?.Root ?? (NormalizePath(rootHint) is var fallback ? fallback is null ? null : ToInstallRoot(fallback) : null);
+            var root = installation?.Root ?? (NormalizePath(rootHint) is { } fallback ? ToInstallRoot(fallback) : null);
             // The adb hint wins only if it has the expected name, exists and shares the install
             // root (or no root is known); otherwise installation.Adb, which may be null.
             return adb is not null && string.Equals(Path.GetFileName(adb), StringTable.LoadText287(), StringComparison.OrdinalIgnoreCase) && exists(adb) && (root is null || string.Equals(GetInstallRoot(adb), root, StringComparison.OrdinalIgnoreCase)) ? adb : installation?.Adb;
